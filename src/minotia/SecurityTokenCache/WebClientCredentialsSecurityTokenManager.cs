@@ -26,7 +26,7 @@ namespace MinoTia.Security.Authentication
                 if (IsIssuedSecurityTokenRequirement(tokenRequirement))
                 {
                     IssuedSecurityTokenProvider innerProvider = (IssuedSecurityTokenProvider)base.CreateSecurityTokenProvider(tokenRequirement);
-                    WebIssuedSecurityTokenProvider storingIssuedSecurityTokenProvider = new WebIssuedSecurityTokenProvider(innerProvider);
+                    CacheIssuedSecurityTokenProvider storingIssuedSecurityTokenProvider = new CacheIssuedSecurityTokenProvider(innerProvider);
                     return storingIssuedSecurityTokenProvider;
                 }
 

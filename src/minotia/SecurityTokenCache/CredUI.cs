@@ -216,7 +216,7 @@ namespace MinoTia.Security.Authentication
                 IntPtr credentialPtr = Marshal.AllocHGlobal(size);
                 try
                 {
-                    Marshal.StructureToPtr(cred2, credentialPtr, true);
+                    Marshal.StructureToPtr(cred2, credentialPtr, false);
                     if (!NativeMethods.CredWrite(credentialPtr, 0))
                     {
                         Console.WriteLine(Marshal.GetLastWin32Error());

@@ -26,8 +26,7 @@ namespace MinoTia.Security.Authentication
                 if (IsIssuedSecurityTokenRequirement(tokenRequirement))
                 {
                     IssuedSecurityTokenProvider innerProvider = (IssuedSecurityTokenProvider)base.CreateSecurityTokenProvider(tokenRequirement);
-                    CacheIssuedSecurityTokenProvider storingIssuedSecurityTokenProvider = new CacheIssuedSecurityTokenProvider(innerProvider);
-                    return storingIssuedSecurityTokenProvider;
+                    return new CacheIssuedSecurityTokenProvider(innerProvider);
                 }
 
                 return base.CreateSecurityTokenProvider(tokenRequirement);

@@ -184,9 +184,9 @@ namespace MinoTia.Security.Authentication
                         username = credential.userName ?? String.Empty;
                         decrPassword =
                             (credential.credentialBlobSize > 0) ?
-                             Marshal.PtrToStringUni(credential.credentialBlob, (int)(credential.credentialBlobSize / 2)) :
+                             Marshal.PtrToStringUni(credential.credentialBlob, credential.credentialBlobSize / 2) :
                              String.Empty;
-                        return new System.Net.NetworkCredential(username, decrPassword);
+                        return new NetworkCredential(username, decrPassword);
                     }
                 }
                 Console.WriteLine(Marshal.GetLastWin32Error());
@@ -210,13 +210,13 @@ namespace MinoTia.Security.Authentication
             }
             try
             {
-                NativeMethods.Credential cred2 = new NativeMethods.Credential(target, cred.UserName, cred.Password, type);
+                NativeMethods.Credential nativeCredential = new NativeMethods.Credential(target, cred.UserName, cred.Password, type);
 
-                int size = Marshal.SizeOf(cred2);
+                int size = Marshal.SizeOf(nativeCredential);
                 IntPtr credentialPtr = Marshal.AllocHGlobal(size);
                 try
                 {
-                    Marshal.StructureToPtr(cred2, credentialPtr, false);
+                    Marshal.StructureToPtr(nativeCredential, credentialPtr, false);
                     if (!NativeMethods.CredWrite(credentialPtr, 0))
                     {
                         Console.WriteLine(Marshal.GetLastWin32Error());
